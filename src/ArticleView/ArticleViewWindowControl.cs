@@ -677,7 +677,7 @@ public partial class ArticleViewWindowControl :UserControl, IDisposable
   }
   public void SetArtText(string artText){
     m_artText = artText;
-    // Lengths add up over repeated calls, while only the latest text is kept.
+    // ResetAVDocument sets the length back to 0 before each article.
     lengthText += artText.Length;
   }
   public void SetNPage(int npage){
@@ -818,8 +818,11 @@ public partial class ArticleViewWindowControl :UserControl, IDisposable
     GC.SuppressFinalize(this);
   }
   
-  private void ReleaseResources() {
-    ;
+  unsafe private void ReleaseResources() {
+    if(imgpos != null){
+      Marshal.FreeHGlobal((IntPtr)imgpos);
+      imgpos = null;
+    }
   }
 
   /// <summary>
@@ -893,6 +896,17 @@ public partial class ArticleViewWindowControl :UserControl, IDisposable
     }
   }
   public void MailAV() {
+    try{
+      // The message goes to the system's mail program: the user, the subject, then the title and
+      // the article's text as the document shows it.
+      string body = m_printTitle + "\r\n\r\n" + new TextRange(m_flowdoc.ContentStart, m_flowdoc.ContentEnd).Text;
+      Process.Start("mailto:" + Uri.EscapeDataString(m_user ?? "") +
+        "?subject=" + Uri.EscapeDataString(m_mailtoSubject ?? "") +
+        "&body=" + Uri.EscapeDataString(body));
+    }catch(Exception e){
+      MessageBox.Show(e.Message,
+        "ArticleViewWindow");
+    }
   }
 
   virtual protected void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing) {

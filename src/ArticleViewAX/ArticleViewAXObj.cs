@@ -387,8 +387,13 @@ namespace ArticleViewAX {
          }
 
 
-         // ImgSrc is only cleared here; the IStream array is never read.
+         // One bitmap per image rectangle, null where the host passed no stream: UpdateImage may
+         // fill it later.
          ImgSrc.Clear();
+
+         for (n = 0; n < ImgRects.Count; n++)
+            ImgSrc.Add(n < aimgSrc.Length && aimgSrc[n] != null ? ArticleViewWindowControl.GetBitmap(ReadStream(aimgSrc[n])) : null);
+
          ImgBylines.Clear();
 
          for (n = 0; n < aimgBylines.Length; n++)
@@ -405,6 +410,37 @@ namespace ArticleViewAX {
             Rect r = new Rect(aparagrRects[n], aparagrRects[n + 1], aparagrRects[n + 2], aparagrRects[n + 3]);
             ParagrRects.Add(r);
          }
+      }
+
+      /// <summary>
+      /// Keeps the title's rectangle, in the host's pixels, for the view's SetTitle.
+      /// </summary>
+      public virtual void SetTitleRect(int left, int top, int width, int height) {
+         this.rectTitle = new System.Drawing.Rectangle(left, top, width, height);
+      }
+
+      /// <summary>
+      /// Replaces the bitmap of image id with the one in the stream.
+      /// </summary>
+      public virtual void UpdateImage(int id, IStream strm) {
+         m_av.UpdateImage(id, ReadStream(strm));
+      }
+
+      /// <summary>
+      /// Reads a COM stream from its start into a MemoryStream.
+      /// </summary>
+      private static unsafe System.IO.MemoryStream ReadStream(IStream strm) {
+         System.IO.MemoryStream mems = new System.IO.MemoryStream();
+         byte[] buf = new byte[65536];
+         int nRead;
+
+         strm.Seek(0, 0 /* STREAM_SEEK_SET */, IntPtr.Zero);
+         do {
+            strm.Read(buf, buf.Length, (IntPtr)(&nRead));
+            mems.Write(buf, 0, nRead);
+         } while (nRead > 0);
+
+         return mems;
       }
 
 		public virtual void SetPageNames(string[] apageNames) {
@@ -541,6 +577,7 @@ namespace ArticleViewAX {
 
       #region Component Designer generated code
       private void Cleanup() {
+         m_av.Dispose();
       }
 
       /// <summary>
