@@ -285,9 +285,15 @@ public partial class ArticleViewWindowControl :UserControl, IDisposable
 	);       
 
       BmpImg.UnlockBits(ImgData);
-      BmpImg=null;
+      ImgData=null;
     }catch(Exception e){
       expobj = e;
+    }finally{
+      // Unlocks the bitmap if Create failed while it was locked, and frees its GDI+ handle.
+      if(ImgData!=null)
+        BmpImg.UnlockBits(ImgData);
+      if(BmpImg!=null)
+        BmpImg.Dispose();
     }
 
     flwdocreader = new FlowDocumentReaderAV(this);
@@ -385,7 +391,8 @@ public partial class ArticleViewWindowControl :UserControl, IDisposable
 
         ValueType clr = null;
         nf = strArr.IndexOf("background-color:#", poi);
-        if(nf > -1){
+        // Only a colour inside this opening tag counts; a later span's colour is not taken.
+        if(nf > -1 && nf < strArr.IndexOf(">", poi)){
           // Reads the six hex digits that follow "background-color:#" (18 characters). Example:
           // "FFCC00" gives R=255, G=204, B=0. Fewer than six characters makes Substring throw, and
           // non-hex digits make Parse throw.
@@ -640,8 +647,8 @@ public partial class ArticleViewWindowControl :UserControl, IDisposable
   }
 
   private void OnSizeChanged(object sender, SizeChangedEventArgs e){
-    // Passes the declared Width and Height, not the actual size.
-    this.ContentChangedSize(this.Width,this.Height);
+    // Passes the new actual size; Width and Height stay NaN when they were never set.
+    this.ContentChangedSize(e.NewSize.Width,e.NewSize.Height);
   }
   
   /// <summary>

@@ -78,10 +78,13 @@ namespace ArticleView {
             if (toolbar != null) {
                int m;
 
-               // Toolbar items are walked separately because a ToolBar is not a Panel; its items
-               // are cast to UIElement, so a non-UIElement item throws.
+               // Toolbar items are walked separately because a ToolBar is not a Panel; an item
+               // that is not a UIElement is skipped.
                for (m = 0; m < toolbar.Items.Count; m++) {
-                  childchild = (UIElement)toolbar.Items[m];
+                  childchild = toolbar.Items[m] as UIElement;
+
+                  if (childchild == null)
+                     continue;
 
                   if (childchild.GetType() == typeof(Border)) {
                      childchild = ((Border)childchild).Child;
