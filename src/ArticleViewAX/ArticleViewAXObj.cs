@@ -92,8 +92,7 @@ namespace ArticleViewAX {
 
       public virtual int NPage {
          get {
-            int value = m_nPage;
-            return value;
+            return m_nPage;
          }
          set {
             m_nPage = value;
@@ -102,8 +101,7 @@ namespace ArticleViewAX {
 
       public virtual int NArticle {
          get {
-            int value = m_nArticle;
-            return value;
+            return m_nArticle;
          }
          set {
             m_nArticle = value;
@@ -112,8 +110,7 @@ namespace ArticleViewAX {
 
       public virtual string Title {
          get {
-            string value = m_title;
-            return value;
+            return m_title;
          }
          set {
             m_title = value;
@@ -122,8 +119,7 @@ namespace ArticleViewAX {
 
       public virtual string Caption {
          get {
-            string value = m_caption;
-            return value;
+            return m_caption;
          }
          set {
             m_caption = value;
@@ -132,8 +128,7 @@ namespace ArticleViewAX {
 
       public virtual string ArtText {
          get {
-            string value = m_artText;
-            return value;
+            return m_artText;
          }
          set {
             m_artText = value;
@@ -142,8 +137,7 @@ namespace ArticleViewAX {
 
       public virtual string Subtitle {
          get {
-            string value = m_subtitle;
-            return value;
+            return m_subtitle;
          }
          set {
             m_subtitle = value;
@@ -152,8 +146,7 @@ namespace ArticleViewAX {
 
       public virtual string Subsection {
          get {
-            string value = m_subsection;
-            return value;
+            return m_subsection;
          }
          set {
             m_subsection = value;
@@ -162,8 +155,7 @@ namespace ArticleViewAX {
 
       public virtual string Byline {
          get {
-            string value = m_byline;
-            return value;
+            return m_byline;
          }
          set {
             m_byline = value;
@@ -172,8 +164,7 @@ namespace ArticleViewAX {
 
       public virtual string Copyright {
          get {
-            string value = m_copyright;
-            return value;
+            return m_copyright;
          }
          set {
             m_copyright = value;
@@ -182,8 +173,7 @@ namespace ArticleViewAX {
 
       public virtual string Annotation {
          get {
-            string value = m_annotation;
-            return value;
+            return m_annotation;
          }
          set {
             m_annotation = value;
@@ -192,8 +182,7 @@ namespace ArticleViewAX {
 
       public virtual string ContentDir {
          get {
-            string value = m_contentDir;
-            return value;
+            return m_contentDir;
          }
          set {
             m_contentDir = value;
@@ -202,8 +191,7 @@ namespace ArticleViewAX {
 
       public virtual string TitleMagazine {
          get {
-            string value = m_titleMagazine;
-            return value;
+            return m_titleMagazine;
          }
          set {
             m_titleMagazine = value;
@@ -212,8 +200,7 @@ namespace ArticleViewAX {
 
       public virtual string ArtID {
          get {
-            string value = m_artID;
-            return value;
+            return m_artID;
          }
          set {
             m_artID = value;
@@ -222,8 +209,7 @@ namespace ArticleViewAX {
 
       public virtual string IssueID {
          get {
-            string value = m_issueID;
-            return value;
+            return m_issueID;
          }
          set {
             m_issueID = value;
@@ -232,8 +218,7 @@ namespace ArticleViewAX {
 
       public virtual string PDNPath {
          get {
-            string value = m_PDNPath;
-            return value;
+            return m_PDNPath;
          }
          set {
             m_PDNPath = value;
@@ -242,8 +227,7 @@ namespace ArticleViewAX {
 
       public virtual int UILangID {
          get {
-            int value = m_UILangID;
-            return value;
+            return m_UILangID;
          }
          set {
             m_UILangID = value;
@@ -252,8 +236,7 @@ namespace ArticleViewAX {
 
       public virtual string LangNewspaper {
          get {
-            string value = m_LangNewspaper;
-            return value;
+            return m_LangNewspaper;
          }
          set {
             m_LangNewspaper = value;
@@ -290,7 +273,6 @@ namespace ArticleViewAX {
       /// show a message box, and the return value is always 0.
       /// </summary>
       public virtual int ShowAV() {
-         Exception ex = null;
          try {
             m_av.ResetAVDocument();
 			m_av.SetMailData(PrintTitle, MailtoSubj, User);
@@ -316,8 +298,7 @@ namespace ArticleViewAX {
 
             m_av.UpdateAVDocument();
          } catch (Exception e) {
-            ex = e;
-            System.Windows.MessageBox.Show(ex.Message, "ArticleView");
+            System.Windows.MessageBox.Show(e.Message, "ArticleView");
          }
 
          return 0;
@@ -328,8 +309,6 @@ namespace ArticleViewAX {
       /// keeps its value.
       /// </summary>
       public virtual int PreInitAV() {
-         Exception ex = null;
-
          try
          {
          m_av.ResetAVDocument();
@@ -350,8 +329,7 @@ namespace ArticleViewAX {
             m_av.UpdateAVDocument();
             this.flInitAV = true;
          } catch (Exception e) {
-            ex = e;
-            System.Windows.MessageBox.Show(ex.Message, "ArticleView");
+            System.Windows.MessageBox.Show(e.Message, "ArticleView");
          }
 
          return 0;
@@ -460,17 +438,14 @@ namespace ArticleViewAX {
       }
 
       public virtual int GetAVZoom() {
-         int zoom = m_av.GetAVZoom();
-         return zoom;
+         return m_av.GetAVZoom();
       }
 
       public virtual int GetAVPagesCount() {
-         int relzoom = m_av.GetAVPagesCount();
-         return relzoom;
+         return m_av.GetAVPagesCount();
       }
       public virtual int GetAVPageNumber() {
-         int oldzoom = (int)m_av.GetAVPageNumber();
-         return oldzoom;
+         return m_av.GetAVPageNumber();
       }
       #endregion
 
@@ -486,18 +461,18 @@ namespace ArticleViewAX {
       public event OnLinkArticleDelegate OnLinkArticle;
 
       /// <summary> event handler rise function </summary>
-      protected void raise_OnLinkArticle(string value0, string value1, int value2, int value3, int value4) {
+      protected void raise_OnLinkArticle(string artID, string issueID, int iPage, int iArticle, int res) {
          OnLinkArticleDelegate del = this.OnLinkArticle;
-         if (del != null) del(value0, value1, value2, value3, value4);
+         if (del != null) del(artID, issueID, iPage, iArticle, res);
       }
 
       /// <summary> event handler </summary>
       public event OnEmailArticleDelegate OnEmailArticle;
 
       /// <summary> event handler rise function </summary>
-      protected void raise_OnEmailArticle(string value0, string value1, int value2, int value3, string value4) {
+      protected void raise_OnEmailArticle(string artID, string issueID, int iPage, int iArticle, string postData) {
          OnEmailArticleDelegate del = this.OnEmailArticle;
-         if (del != null) del(value0, value1, value2, value3, value4);
+         if (del != null) del(artID, issueID, iPage, iArticle, postData);
       }
 
 
@@ -505,9 +480,9 @@ namespace ArticleViewAX {
       public event OnPrintArticleDelegate OnPrintArticle;
 
       /// <summary> event handler rise function </summary>
-      protected void raise_OnPrintArticle(string value0, string value1, int value2, int value3) {
+      protected void raise_OnPrintArticle(string artID, string issueID, int iPage, int iArticle) {
          OnPrintArticleDelegate del = this.OnPrintArticle;
-         if (del != null) del(value0, value1, value2, value3);
+         if (del != null) del(artID, issueID, iPage, iArticle);
       }
 
 
@@ -515,9 +490,9 @@ namespace ArticleViewAX {
       public event OnListenArticleDelegate OnListenArticle;
 
       /// <summary> event handler rise function </summary>
-      protected void raise_OnListenArticle(string value0, string value1, int value2, int value3) {
+      protected void raise_OnListenArticle(string artID, string issueID, int iPage, int iArticle) {
          OnListenArticleDelegate del = this.OnListenArticle;
-         if (del != null) del(value0, value1, value2, value3);
+         if (del != null) del(artID, issueID, iPage, iArticle);
       }
 
 
@@ -525,9 +500,9 @@ namespace ArticleViewAX {
       public event OnZoomArticleDelegate OnZoomArticle;
 
       /// <summary> event handler rise function </summary>
-      protected void raise_OnZoomArticle(string value0, string value1, int value2, int value3, int value4) {
+      protected void raise_OnZoomArticle(string artID, string issueID, int iPage, int iArticle, int zoom) {
          OnZoomArticleDelegate del = this.OnZoomArticle;
-         if (del != null) del(value0, value1, value2, value3, value4);
+         if (del != null) del(artID, issueID, iPage, iArticle, zoom);
       }
 
       /// <summary>
@@ -597,7 +572,7 @@ namespace ArticleViewAX {
          m_av.OnAVZoomChanged += new ArticleViewWindowControl.AVZoomChangedEventHandler(OnZoomArticle_Fire);
          m_av.OnAVLinkArticle += new ArticleViewWindowControl.AVLinkArticleEventHandler(OnLinkArticle_Fire);
 
-         this.host.Child = (UIElement)this.m_av;
+         this.host.Child = this.m_av;
          this.SizeChanged += new EventHandler(OnSizeChanged);
          this.BackColor = System.Drawing.Color.FromArgb(229, 229, 229);
          this.AutoScaleDimensions = new System.Drawing.SizeF(6F, 13F);
