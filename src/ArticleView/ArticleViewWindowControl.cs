@@ -178,13 +178,12 @@ public partial class ArticleViewWindowControl :UserControl, IDisposable
   }
 	
   [SpecialName]
-  protected void raise_OnAVZoomChanged(object value0, int value1) {
-    AVZoomChangedEventHandler e = null;
+  protected void raise_OnAVZoomChanged(object sender, int zoom) {
     // A local copy, so a handler removed on another thread cannot turn the field null between the
     // check and the call.
-    e = avZoomChangedHandler;
+    AVZoomChangedEventHandler e = avZoomChangedHandler;
     if (e != null) {
-      e(value0, value1);
+      e(sender, zoom);
     }
   }
 	
@@ -204,11 +203,10 @@ public partial class ArticleViewWindowControl :UserControl, IDisposable
   }
 	
   [SpecialName]
-  protected void raise_OnAVLinkArticle(object value0, int value1) {
-    AVLinkArticleEventHandler e = null;
-    e = avLinkArticleHandler;
+  protected void raise_OnAVLinkArticle(object sender, int res) {
+    AVLinkArticleEventHandler e = avLinkArticleHandler;
     if (e != null) {
-      e(value0, value1);
+      e(sender, res);
     }
   }
 
@@ -232,17 +230,9 @@ public partial class ArticleViewWindowControl :UserControl, IDisposable
     System.Drawing.Imaging.BitmapData ImgData = null;
     System.Drawing.Bitmap BmpImg = null;
     BitmapSource BxSrc = null;
-    Exception expobj = null;
     ColumnDefinition mycolumn = null;
     RowDefinition myrow = null;
-    object ok=null;
     ResourceManager resManager=null;
-
-    myrow = null;
-    BxSrc = null;
-    BmpImg = null;
-    ImgData = null;
-    expobj = null;
     ImageBrush imgBrush = null;
 
     myGrid = new Grid();
@@ -255,14 +245,11 @@ public partial class ArticleViewWindowControl :UserControl, IDisposable
     myrow.Height = new GridLength(1,GridUnitType.Star);
     myGrid.RowDefinitions.Add(myrow);
 
-    BxSrc = null;
     try{
       resManager = new ResourceManager("ArticleViewWindow.AVResource",Assembly.GetExecutingAssembly());
-      ok=resManager.GetObject("sitecover_bg2");
-      BmpImg = (System.Drawing.Bitmap)ok;
+      BmpImg = (System.Drawing.Bitmap)resManager.GetObject("sitecover_bg2");
 
-      System.Drawing.Rectangle bxsrc_rect = new System.Drawing.Rectangle();
-      bxsrc_rect = new System.Drawing.Rectangle(0,0,BmpImg.Width,BmpImg.Height);
+      System.Drawing.Rectangle bxsrc_rect = new System.Drawing.Rectangle(0,0,BmpImg.Width,BmpImg.Height);
 
       // GDI+ 24bpp data is stored as B, G, R bytes, which is why Bgr24 is used below. The bitmap
       // must stay locked until Create has read from Scan0.
@@ -270,24 +257,21 @@ public partial class ArticleViewWindowControl :UserControl, IDisposable
 	System.Drawing.Imaging.ImageLockMode.ReadOnly,
 	System.Drawing.Imaging.PixelFormat.Format24bppRgb);
 
-      IntPtr ptr = ImgData.Scan0;
-      System.Windows.Media.PixelFormat ppp = System.Windows.Media.PixelFormats.Bgr24;
-
       BxSrc = BitmapSource.Create(ImgData.Width,
 	ImgData.Height,
 	96,
 	96,
-	ppp,
+	System.Windows.Media.PixelFormats.Bgr24,
 	null,
-	ptr,
+	ImgData.Scan0,
 	ImgData.Stride*ImgData.Height,
 	ImgData.Stride
 	);       
 
       BmpImg.UnlockBits(ImgData);
       ImgData=null;
-    }catch(Exception e){
-      expobj = e;
+    }catch(Exception){
+      // Without the image, the reader gets the page colour below.
     }finally{
       // Unlocks the bitmap if Create failed while it was locked, and frees its GDI+ handle.
       if(ImgData!=null)
@@ -335,31 +319,21 @@ public partial class ArticleViewWindowControl :UserControl, IDisposable
     Paragraph parg;
     System.Collections.ObjectModel.Collection<Paragraph> colpar;
     int i_strarr;
-    string[] st = null;
     int i, j;
     string[] arrStrings=null;
 
 
-    strArr = null;
-    colpar = null;
-    parg = null;
-    nf = 0;
-
     string[] st1 = new string[2];
     st1[0] = "<P>";
     st1[1] = "<p>";
-    st = st1;
-    arrStrings = null;
 
-    strArr = null;
     colpar = new Collection<Paragraph>();
-    parg = null;
     poi = 0;
 
     // Splits on "<P>" or "<p>". RemoveEmptyEntries drops the empty pieces from a leading tag or
     // from adjacent tags. An empty input yields an empty collection.
     arrStrings = strteg.Split(
-      st
+      st1
       ,StringSplitOptions.RemoveEmptyEntries);
     // i is one-based, so i == arrStrings.Length marks the last paragraph passed to InsertImages.
     i=1;
@@ -389,7 +363,7 @@ public partial class ArticleViewWindowControl :UserControl, IDisposable
         }
         poi = nf ;
 
-        ValueType clr = null;
+        Color clr;
         nf = strArr.IndexOf("background-color:#", poi);
         // Only a colour inside this opening tag counts; a later span's colour is not taken.
         if(nf > -1 && nf < strArr.IndexOf(">", poi)){
@@ -407,7 +381,7 @@ public partial class ArticleViewWindowControl :UserControl, IDisposable
         poi = strArr.IndexOf(">", poi)+1;
         nf = strArr.IndexOf("</SPAN>", poi);
         Run r = new System.Windows.Documents.Run(strArr.Substring(poi, nf - poi));
-        r.Background = new SolidColorBrush((Color)clr);
+        r.Background = new SolidColorBrush(clr);
         parg.Inlines.Add(r);
         // 7 is the length of "</SPAN>". Every "<SPAN" needs a closing tag; otherwise nf is -1 and
         // the Substring above throws.
@@ -450,28 +424,17 @@ public partial class ArticleViewWindowControl :UserControl, IDisposable
     int wimg;
     Paragraph par;
     Paragraph par1;
-    ValueType rc=null;
-    par1=null;
-    par=null;
-    fignTop=null;
-    figxLink=null;
-    figtop=null;
 
-    j=0;
     if(posParseTag < 0){
       return;
     }
     // Images take the full column width, so each one fills a column.
     wimg = maxColWidth;
-    int posLen;
-
-    posLen=lengthText-posParseTag;
     if(m_imgRects != null){
       // First pass: images flagged flChangeParPush go to the start of the current paragraph
       // whatever their position. Anchored images with zero distance, or with no flags at all at
       // position 0, are appended to the end of it.
       for(j = 0; j < m_imgRects.Count; j++){
-        rc = m_imgRects[j];
         if(imgpos[j].flChangeParPush!=0){
           par1=GetImage(j, wimg);
           fignTop = new Figure();
@@ -520,7 +483,6 @@ public partial class ArticleViewWindowControl :UserControl, IDisposable
       }
 
       for(j = 0; j < m_imgRects.Count; j++){
-        rc = m_imgRects[j];
         // Second pass: only images whose position falls inside the text just parsed. The pos >= 0
         // test excludes those already placed.
         if((imgpos[j].pos<=posParseTag)&&imgpos[j].pos>posParseTagLast&&(imgpos[j].pos>=0))
@@ -656,10 +618,8 @@ public partial class ArticleViewWindowControl :UserControl, IDisposable
   /// gives 1.0.
   /// </summary>
   private double GetDpiFactor(int xory){
-    System.Drawing.Graphics g=null;
     // A zero handle gives a Graphics for the screen, so the DPI is that of the desktop.
-    g=System.Drawing.Graphics.FromHwnd(System.IntPtr.Zero);
-    double f;
+    System.Drawing.Graphics g=System.Drawing.Graphics.FromHwnd(System.IntPtr.Zero);
     float fy;
     if(xory == 1)
       fy=g.DpiX; 
@@ -667,8 +627,7 @@ public partial class ArticleViewWindowControl :UserControl, IDisposable
       fy=g.DpiY; 
     if(g!=null) g.Dispose();
 
-    f=(double)(96.0/fy);
-    return f;
+    return 96.0/fy;
   }
 
   //*******************************public интерфейс*******************************
@@ -691,9 +650,7 @@ public partial class ArticleViewWindowControl :UserControl, IDisposable
     m_page = npage;
   }
   public int GetResult(){
-    int res;
-    res = idresult;
-    return res;
+    return idresult;
   }
   public void SetSubtitle(string subtitle){
     m_subtitle = subtitle;
@@ -744,27 +701,19 @@ public partial class ArticleViewWindowControl :UserControl, IDisposable
     this.ContentChangedSize(flwdocreader.ActualWidth,flwdocreader.ActualHeight);
   }
   public int GetAVZoom(){
-    int res;
     // The cast truncates, so 99.9 becomes 99.
-    res = (int)(flwdocreader.Zoom);
-    return res;
+    return (int)(flwdocreader.Zoom);
   }
   public int GetAVPagesCount(){
-    int res;
-    res = flwdocreader.PageCount;
-    return res;
+    return flwdocreader.PageCount;
   }
   public int GetAVPageNumber(){
-    int res;
-    res = flwdocreader.PageNumber;
-    return res;
+    return flwdocreader.PageNumber;
   }
 
   public FontFamily DefaultFontFamily {
     get {
-      FontFamily res;
-      res = this._defaultFontFamily;
-      return res;
+      return this._defaultFontFamily;
     }
     set {
       this.SetFontFamily(value);
@@ -772,9 +721,7 @@ public partial class ArticleViewWindowControl :UserControl, IDisposable
   }
   public FontStyle DefaultFontStyle {
     get {
-      FontStyle res;
-      res = this._defaultFontStyle;
-      return res;
+      return this._defaultFontStyle;
     }
     set {
       this.SetFontStyle(value);
@@ -782,9 +729,7 @@ public partial class ArticleViewWindowControl :UserControl, IDisposable
   }
   public double DefaultFontSize {
     get {
-      double res;
-      res = this._defaultFontSize;
-      return res;
+      return this._defaultFontSize;
     }
     set {
       this.SetFontSize(value);
@@ -792,9 +737,7 @@ public partial class ArticleViewWindowControl :UserControl, IDisposable
   }
   public FontWeight DefaultFontWeight {
     get {
-      FontWeight res;
-      res = this._defaultFontWeight;
-      return res;
+      return this._defaultFontWeight;
     }
     set {
       this.SetFontWeight(value);
@@ -802,9 +745,7 @@ public partial class ArticleViewWindowControl :UserControl, IDisposable
   }
   public Brush DefaultForeBrush {
     get {
-      Brush res;
-      res = this._defaultForeBrush;
-      return res;
+      return this._defaultForeBrush;
     }
     set {
       this.SetForeBrush(value);
@@ -891,13 +832,11 @@ public partial class ArticleViewWindowControl :UserControl, IDisposable
   }
 
   public void PrintAV() {
-    Exception ex =null;
     try{
       // Print errors are shown in a message box and not passed on to the caller.
       flwdocreader.Print();
       
     }catch(Exception e){
-      ex=e;     
       MessageBox.Show(e.Message,
         "ArticleViewWindow");
     }
