@@ -129,7 +129,6 @@ namespace ArticleView {
       public void OnLoaded(object sender, RoutedEventArgs e)
       {
          int n;
-         Exception ex = null;
 
          // Walks the visual children at load time; any exception is swallowed, so a failed walk
          // leaves the slider unhooked.
@@ -137,9 +136,7 @@ namespace ArticleView {
          try {
             for (n = 0; n < nSize; ++n)
                FindElPanel(this.GetVisualChild(n) as Panel);
-         } catch (Exception e1) {
-            ex = e1;
-            ex = ex;
+         } catch (Exception) {
             // Nothing to do with exceptions
          }
       }
@@ -165,7 +162,6 @@ namespace ArticleView {
       /// </summary>
       protected override void OnFindCommand() {
          int n;
-         Exception ex = null;
 
          // The base call runs first so the find toolbar exists before the walk enables its
          // TextBox.
@@ -175,9 +171,7 @@ namespace ArticleView {
          try {
             for (n = 0; n < nSize; ++n)
                FindElPanel(this.GetVisualChild(n) as Panel);
-         } catch (Exception e1) {
-            ex = e1;
-            ex = ex;
+         } catch (Exception) {
             // Nothing with exceptions too
          }
       }
