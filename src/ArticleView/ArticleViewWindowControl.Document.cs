@@ -82,7 +82,7 @@ public partial class ArticleViewWindowControl
     }
 
     // Paragraph i of the article stands at m_paragrRects[i]; parEnd[i] is the offset of its end,
-    // counted as ParceTextWithTeg counts it.
+    // counted as ParseTextWithTag counts it.
     string[] arrStrings = m_artText.Split(new string[] { "<P>", "<p>" }, StringSplitOptions.RemoveEmptyEntries);
     int[] parEnd = new int[arrStrings.Length];
     for(i = 0; i < arrStrings.Length; i++){
@@ -166,7 +166,7 @@ public partial class ArticleViewWindowControl
   }
 
   /// <summary>
-  /// Adds text, split into paragraphs with their SPAN highlights by ParceTextWithTeg from offset
+  /// Adds text, split into paragraphs with their SPAN highlights by ParseTextWithTag from offset
   /// pos, to blocks. Returns the paragraphs added: none for an empty text.
   /// </summary>
   private Collection<Paragraph> AddText(BlockCollection blocks, string text, int pos, double size, FontStyle style, FontWeight weight){
@@ -174,7 +174,7 @@ public partial class ArticleViewWindowControl
       return new Collection<Paragraph>();
     }
     posParseTag = pos;
-    Collection<Paragraph> colpar = ParceTextWithTeg(text);
+    Collection<Paragraph> colpar = ParseTextWithTag(text);
     foreach(Paragraph par in colpar){
       par.FontSize = size;
       par.FontStyle = style;

@@ -312,7 +312,7 @@ public partial class ArticleViewWindowControl :UserControl, IDisposable
     myGrid.Children.Add(flwdocreader);
   }
 	
-  private System.Collections.ObjectModel.Collection<Paragraph> ParceTextWithTeg(string strteg) {
+  private System.Collections.ObjectModel.Collection<Paragraph> ParseTextWithTag(string strtag) {
     int poi;
     string strArr;
     int nf;
@@ -332,7 +332,7 @@ public partial class ArticleViewWindowControl :UserControl, IDisposable
 
     // Splits on "<P>" or "<p>". RemoveEmptyEntries drops the empty pieces from a leading tag or
     // from adjacent tags. An empty input yields an empty collection.
-    arrStrings = strteg.Split(
+    arrStrings = strtag.Split(
       st1
       ,StringSplitOptions.RemoveEmptyEntries);
     // i is one-based, so i == arrStrings.Length marks the last paragraph passed to InsertImages.

@@ -5,7 +5,7 @@ namespace ArticleView {
    /// </summary>
    internal struct ImagePos {
       /// <summary>
-      /// Text offset, as ParceTextWithTeg counts it, of the end of the image's paragraph; -1 once
+      /// Text offset, as ParseTextWithTag counts it, of the end of the image's paragraph; -1 once
       /// the image is placed.
       /// </summary>
       public int pos;
