@@ -365,7 +365,7 @@ public partial class ArticleViewWindowControl :UserControl, IDisposable
 
         Color clr;
         nf = strArr.IndexOf("background-color:#", poi);
-        // Only a colour inside this opening tag counts; a later span's colour is not taken.
+        // Only a colour inside this opening tag counts.
         if(nf > -1 && nf < strArr.IndexOf(">", poi)){
           // Reads the six hex digits that follow "background-color:#" (18 characters). Example:
           // "FFCC00" gives R=255, G=204, B=0. Fewer than six characters makes Substring throw, and
@@ -609,7 +609,7 @@ public partial class ArticleViewWindowControl :UserControl, IDisposable
   }
 
   private void OnSizeChanged(object sender, SizeChangedEventArgs e){
-    // Passes the new actual size; Width and Height stay NaN when they were never set.
+    // Passes the new actual size.
     this.ContentChangedSize(e.NewSize.Width,e.NewSize.Height);
   }
   
